@@ -188,7 +188,7 @@ namespace StorageTerminal
             GameObject filterButton = gui.CreateButton("Filters ▼", _terminalRoot.transform,
                 Vector2.zero, Vector2.zero, new Vector2(515f, BarY), 100f, 32f);
             filterButton.GetComponent<Button>().onClick.AddListener(FilterPanel.Toggle);
-            _filterButtonText = filterButton.GetComponentInChildren<Text>();
+            _filterButtonText = filterButton.GetComponentInChildren<Text>(true);
 
             // Before layout the panel rect can still be near zero wide; 570 is used until it has a
             // real size.
