@@ -77,14 +77,15 @@ namespace StorageTerminal.Tests
 
         protected static bool Flag(Container c, string key) => c.GetComponent<ZNetView>().GetZDO().GetBool(key);
 
-        // A reinforced chest whose withdraw and insertion are enabled.
-        protected Container Linked(float x, params (string, int)[] items)
+        // Withdraw and insertion enabled.
+        protected static Container Link(Container chest)
         {
-            var chest = Build("piece_chest", x, items);
             chest.GetComponent<ZNetView>().GetZDO().Set(LinkFlags.TakeKey, true);
             chest.GetComponent<ZNetView>().GetZDO().Set(LinkFlags.InsertKey, true);
             return chest;
         }
+
+        protected Container Linked(float x, params (string, int)[] items) => Link(Build("piece_chest", x, items));
 
         protected static GameObject TerminalPrefab()
             => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces
