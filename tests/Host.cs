@@ -126,6 +126,23 @@ namespace StorageTerminal.Tests
 
         protected static string Message => MessageHud.instance.LastMessage;
 
+        // What the loader's and the game's logs print to the console while `action` runs.
+        protected static string Console(Action action)
+        {
+            var log = new StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+            }
+            return log.ToString();
+        }
+
         protected static int Count(Container c, string prefab) => c.GetInventory().CountItems(Item(prefab).m_shared.m_name);
 
         protected int Carried(string prefab) => Player.GetInventory().CountItems(Item(prefab).m_shared.m_name);

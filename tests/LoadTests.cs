@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -16,7 +15,7 @@ namespace StorageTerminal.Tests
             var cfg = File.ReadAllText(ConfigFile);
             foreach (var line in new[] { "Range = 20", "Recipe = FineWood:10,Iron:2", "DefaultTake = false", "DefaultInsert = false",
                          "EnableAllChests = false", "Sort = Name", "Filters = ", "IgnoreWeight = false" })
-                Assert.Contains(line + Environment.NewLine, cfg);
+                Assert.Contains(line + System.Environment.NewLine, cfg);
 
             Assert.Equal("Storage terminal", Localization.instance.Localize("$piece_storage_terminal"));
             Assert.Equal("Enable terminal withdraw / No space in linked chests / You can't carry that much",
@@ -67,22 +66,15 @@ namespace StorageTerminal.Tests
             Start("[General]\nRecipe = Wood:5, Stone:3\n");
             Assert.Equal("Wood:5,Stone:3", Cost());
 
-            var log = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(log);
-            try
+            var log = Console(() =>
             {
                 Start("[General]\nRecipe = Stone,Iron:x,Iron:0,Wood:2\n");
                 Assert.Equal("Wood:2", Cost());
                 Start("[General]\nRecipe = Stone\n");
                 Assert.Equal("FineWood:10,Iron:2", Cost());
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            });
             foreach (var entry in new[] { "Stone", "Iron:x", "Iron:0" })
-                Assert.Contains($"[Warning:Storage Terminal by Evrivia] Invalid recipe entry: '{entry}'", log.ToString());
+                Assert.Contains($"[Warning:Storage Terminal by Evrivia] Invalid recipe entry: '{entry}'", log);
         }
 
         private static string Cost()
