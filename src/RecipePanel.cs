@@ -363,7 +363,7 @@ namespace StorageTerminal
                 string label = (c.Output > 1 ? $"{c.Name} ×{c.Output}" : c.Name) + $"  <color=#a0a0a0>({c.Where})</color>";
                 var row = GUIManager.Instance.CreateButton(label, _list, Vector2.zero, Vector2.zero,
                     Vector2.zero, Column - 30f, RowHeight);
-                var text = row.GetComponentInChildren<Text>();
+                var text = row.GetComponentInChildren<Text>(true);
                 if (text)
                 {
                     text.supportRichText = true;
