@@ -70,7 +70,6 @@ namespace BepInEx.Bootstrap
 {
     public class PluginInfo
     {
-        public BepInPlugin Metadata;
         public BaseUnityPlugin Instance;
     }
 
@@ -100,7 +99,7 @@ namespace BepInEx.Bootstrap
                     }
                     _log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
                     var plugin = (BaseUnityPlugin)manager.AddComponent(type);
-                    PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
+                    PluginInfos[meta.GUID] = new PluginInfo { Instance = plugin };
                 }
             }
         }
@@ -125,7 +124,7 @@ namespace BepInEx.Configuration
 {
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description;
             AcceptableValues = acceptableValues;
@@ -295,7 +294,7 @@ namespace BepInEx.Configuration
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     public class ManualLogSource
     {

@@ -73,8 +73,6 @@ public struct Vector2i
         this.x = x;
         this.y = y;
     }
-
-    public override string ToString() => $"({x}, {y})";
 }
 
 public class Localization
@@ -100,7 +98,7 @@ public class Localization
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center }
 
     public static MessageHud instance;
 

@@ -66,8 +66,6 @@ public class InventoryGui : MonoBehaviour
         return button;
     }
 
-    public static bool IsVisible() => instance && instance.m_visible;
-
     // Opens the inventory with `container` beside it (null: the player's alone); the container
     // loads its ZDO.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -26,8 +26,8 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Hands, Trophy,
-            TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket
+            Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Hands, Trophy,
+            TwoHandedWeapon, Torch, Shoulder, Utility, Tool, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket
         }
 
         public SharedData m_shared = new SharedData();
@@ -60,7 +60,6 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly Sprite m_bkg;
     private readonly int m_width;
     private int m_height;
@@ -69,7 +68,6 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_bkg = bkg;
         m_width = w;
         m_height = h;
@@ -220,7 +218,7 @@ public class Inventory
 
 public class Container : MonoBehaviour
 {
-    public enum PrivacySetting { Private, Group, Public }
+    public enum PrivacySetting { Private, Public }
 
     public string m_name = "Container";
     public Sprite m_bkg;

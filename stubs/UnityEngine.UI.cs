@@ -70,9 +70,7 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour
     {
-        public bool interactable = true;
-
-        protected bool Clickable => isActiveAndEnabled && interactable;
+        protected bool Clickable => isActiveAndEnabled;
 
         // Stand-in host call: the control the player sees labelled `label` under `root`. A button
         // or field holds its label; a toggle's label is the object right after it.
@@ -122,7 +120,7 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, IntegerNumber, DecimalNumber, Alphanumeric, Name }
+        public enum ContentType { Standard, IntegerNumber }
 
         private string _text = "";
         private bool _focused;
@@ -225,7 +223,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        public FitMode horizontalFit;
         public FitMode verticalFit;
     }
 
@@ -252,8 +249,8 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
+        public Color normalColor;
+        public float colorMultiplier;
     }
 }
 

@@ -41,8 +41,6 @@ namespace UnityEngine
             Destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, Vector3.zero);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, Vector3.zero);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -76,8 +74,6 @@ namespace UnityEngine
         private static readonly List<GameObject> _live = new List<GameObject>();
         private readonly List<Component> _components = new List<Component>();
         private bool _active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -130,9 +126,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -269,15 +263,12 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * new Vector3(0f, 0f, 1f);
-        public int childCount => _children.Count;
 
         public Transform GetChild(int index) => _children[index];
 
         public int GetSiblingIndex() => parent ? parent._children.IndexOf(this) : 0;
 
         public Transform Find(string childName) => _children.FirstOrDefault(c => c.name == childName);
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -379,7 +370,6 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -404,7 +394,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public struct Quaternion
