@@ -48,6 +48,7 @@ namespace StorageTerminal.Tests
             return entry;
         }
 
+        // Two frames: within one, the grid is drawn before the terminal refreshes its view.
         protected static void Frame()
         {
             Application.RunFrame();
