@@ -151,7 +151,7 @@ public class ZDO
 
 public class ZDOMan
 {
-    // ZDOs handed out per call of the iterative walk.
+    // ZDOs walked per call of the iterative walk.
     private const int WalkStep = 4;
 
     public static ZDOMan instance;
@@ -167,12 +167,12 @@ public class ZDOMan
         return zdo;
     }
 
-    // Adds the next few ZDOs of the prefab, loaded or not, and answers true once all are walked.
+    // Walks the next few ZDOs, loaded or not, adding those of the prefab; true once all are walked.
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
-        var all = m_objects.Where(z => z.m_prefab == prefab).ToList();
-        for (int n = 0; n < WalkStep && index < all.Count; n++) zdos.Add(all[index++]);
-        return index >= all.Count;
+        for (int n = 0; n < WalkStep && index < m_objects.Count; n++, index++)
+            if (m_objects[index].m_prefab == prefab) zdos.Add(m_objects[index]);
+        return index >= m_objects.Count;
     }
 }
 
