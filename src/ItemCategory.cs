@@ -80,7 +80,7 @@ namespace StorageTerminal
             // ore, not a metal.
             if (Has(id, "wood", "roundlog", "bark")) return Wood;
             if (Has(id, "leather", "hide", "pelt", "scale", "chitin", "carapace")) return Hides;
-            if (Has(id, "ore", "scrap")) return Ores;                  // raw ores and scrap
+            if (Has(id, "ore", "scrap") && !Has(id, "core")) return Ores;  // raw ores and scrap; a "core" only looks like one
             // Any item with a trade value is a valuable before the metal and stone checks apply.
             if (item.m_shared.m_value > 0) return Valuables;           // gems, coins, ...
             if (IsMetal(id)) return Metals;

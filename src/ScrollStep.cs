@@ -25,7 +25,8 @@ namespace StorageTerminal
 
         public static void Unregister(ScrollRect rect)
         {
-            if (rect != null) rows.Remove(rect);
+            // A destroyed rect compares equal to null, yet its entry must still go.
+            if ((object)rect != null) rows.Remove(rect);
         }
 
         public static bool IsRegistered(ScrollRect rect)

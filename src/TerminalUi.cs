@@ -140,8 +140,8 @@ namespace StorageTerminal
             // every update.
             _createdFor = gui;
             _shownChest = null;
-            // A fresh panel starts unblocked; input blocked by the old panel is not released here.
-            _blockingInput = false;
+            // A fresh panel starts unblocked; input blocked by the old panel is released here.
+            ReleaseInput();
 
             // The old scroll view is dead since its panel was just destroyed.
             ScrollStep.Unregister(_gridScroll);

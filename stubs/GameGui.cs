@@ -23,9 +23,9 @@ public class InventoryGui : MonoBehaviour
     private int m_dragAmount;
     private bool m_visible;
 
-    // The screen: the player's grid, and the container panel whose grid sits in a scroll view
-    // four rows high, with its two buttons.
-    internal static void Create()
+    // Host: the screen is built as the game scene loads: the player's grid, and the container
+    // panel whose grid sits in a scroll view four rows high, with its two buttons.
+    public static void Create()
     {
         var root = new GameObject("InventoryGui", typeof(RectTransform));
         instance = root.AddComponent<InventoryGui>();

@@ -72,6 +72,16 @@ namespace StorageTerminal.Tests
             Assert.True(GUIManager.InputBlocked);
             InventoryGui.instance.Hide();
             Assert.False(GUIManager.InputBlocked);
+
+            // The screen is built anew, as after a logout, while the search holds the block.
+            Open(terminal);
+            search.ActivateInputField();
+            Frame();
+            Assert.True(GUIManager.InputBlocked);
+            Object.Destroy(InventoryGui.instance.gameObject);
+            InventoryGui.Create();
+            Frame();
+            Assert.False(GUIManager.InputBlocked);
         }
     }
 }
