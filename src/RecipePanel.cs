@@ -148,8 +148,7 @@ namespace StorageTerminal
             var scroll = gui.CreateScrollView(t, false, true, 8f, 5f,
                 gui.ValheimScrollbarHandleColorBlock, new Color(0f, 0f, 0f, 0.35f), Column, 360f);
             var sRt = (RectTransform)scroll.transform;
-            var tl = sRt;
-            tl.anchorMin = tl.anchorMax = topLeft;
+            sRt.anchorMin = sRt.anchorMax = topLeft;
             sRt.pivot = new Vector2(0.5f, 1f);
             sRt.anchoredPosition = new Vector2(leftX, -78f);
             var sr = scroll.GetComponentInChildren<ScrollRect>(true);
@@ -189,8 +188,7 @@ namespace StorageTerminal
             // Toggle: Take may exceed the carry weight limit.
             var ignoreWeight = gui.CreateToggle(t, 26f, 26f);
             var iwRt = (RectTransform)ignoreWeight.transform;
-            var iwBl = iwRt;
-            iwBl.anchorMin = iwBl.anchorMax = bottomCenter;
+            iwRt.anchorMin = iwRt.anchorMax = bottomCenter;
             // Left edge of the right column, used as the origin for the toggle, its label and the
             // amount field.
             float iwX = rightX - Column / 2f;
@@ -230,8 +228,7 @@ namespace StorageTerminal
                 typeof(RectMask2D), typeof(Image));
             var vRt = (RectTransform)viewport.transform;
             vRt.SetParent(parent, false);
-            var vv = vRt;
-            vv.anchorMin = vv.anchorMax = topLeft;
+            vRt.anchorMin = vRt.anchorMax = topLeft;
             vRt.pivot = new Vector2(0.5f, 1f);
             // 270 units hold three tile rows: 3 × 86 + 2 × 6 = 270, matching TileRowsVisible.
             vRt.sizeDelta = new Vector2(Column, 270f);
@@ -241,9 +238,8 @@ namespace StorageTerminal
             var content = new GameObject("Tiles", typeof(RectTransform));
             _tiles = (RectTransform)content.transform;
             _tiles.SetParent(vRt, false);
-            var t2 = _tiles;
-            t2.anchorMin = new Vector2(0f, 1f);
-            t2.anchorMax = new Vector2(1f, 1f);
+            _tiles.anchorMin = new Vector2(0f, 1f);
+            _tiles.anchorMax = new Vector2(1f, 1f);
             _tiles.pivot = new Vector2(0.5f, 1f);
             // Width follows the stretched anchors and height comes from the ContentSizeFitter, so
             // the starting size is zero.
@@ -416,10 +412,9 @@ namespace StorageTerminal
             var iconGo = new GameObject("Icon", typeof(RectTransform), typeof(Image));
             var icRt = (RectTransform)iconGo.transform;
             icRt.SetParent(tile.transform, false);
-            var ic = icRt;
             var top = new Vector2(0.5f, 1f);
-            ic.anchorMin = top;
-            ic.anchorMax = top;
+            icRt.anchorMin = top;
+            icRt.anchorMax = top;
             icRt.pivot = new Vector2(0.5f, 1f);
             icRt.sizeDelta = new Vector2(40f, 40f);
             icRt.anchoredPosition = new Vector2(0f, -4f);
