@@ -129,18 +129,18 @@ namespace StorageTerminal
             _root.SetActive(false);
 
             var t = _root.transform;
-            var topLeft = new Vector2(0.5f, 1f);
+            var topCenter = new Vector2(0.5f, 1f);
             var bottomCenter = new Vector2(0.5f, 0f);
             // Centre of the left column relative to the panel centre with a 15 unit margin: -360 +
             // 165 + 15 = -180; rightX mirrors it at +180.
             float leftX = -Width / 2f + Column / 2f + 15f;
             float rightX = Width / 2f - Column / 2f - 15f;
 
-            gui.CreateText(Localization.instance.Localize("$st_recipes"), t, topLeft, topLeft,
+            gui.CreateText(Localization.instance.Localize("$st_recipes"), t, topCenter, topCenter,
                 new Vector2(0f, -22f), gui.AveriaSerifBold, 20, gui.ValheimOrange, true,
                 Color.black, 300f, 30f, false).GetComponent<Text>().alignment = TextAnchor.MiddleCenter;
 
-            _search = gui.CreateInputField(t, topLeft, topLeft, new Vector2(leftX, -55f),
+            _search = gui.CreateInputField(t, topCenter, topCenter, new Vector2(leftX, -55f),
                 InputField.ContentType.Standard, Localization.instance.Localize("$st_recipe_search"),
                 16, Column, 30f).GetComponent<InputField>();
             _search.onValueChanged.AddListener(FillList);
@@ -148,7 +148,7 @@ namespace StorageTerminal
             var scroll = gui.CreateScrollView(t, false, true, 8f, 5f,
                 gui.ValheimScrollbarHandleColorBlock, new Color(0f, 0f, 0f, 0.35f), Column, 360f);
             var sRt = (RectTransform)scroll.transform;
-            sRt.anchorMin = sRt.anchorMax = topLeft;
+            sRt.anchorMin = sRt.anchorMax = topCenter;
             sRt.pivot = new Vector2(0.5f, 1f);
             sRt.anchoredPosition = new Vector2(leftX, -78f);
             var sr = scroll.GetComponentInChildren<ScrollRect>(true);
@@ -177,7 +177,7 @@ namespace StorageTerminal
             // exceed the 360 unit viewport.
             fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            _title = gui.CreateText("", t, topLeft, topLeft, new Vector2(rightX, -55f),
+            _title = gui.CreateText("", t, topCenter, topCenter, new Vector2(rightX, -55f),
                 gui.AveriaSerifBold, 17, gui.ValheimOrange, true, Color.black, Column, 30f, false)
                 .GetComponent<Text>();
             _title.alignment = TextAnchor.MiddleLeft;
@@ -223,12 +223,12 @@ namespace StorageTerminal
         /// </summary>
         private static void BuildTilesArea(Transform parent, float centerX)
         {
-            var topLeft = new Vector2(0.5f, 1f);
+            var topCenter = new Vector2(0.5f, 1f);
             var viewport = new GameObject("TilesViewport", typeof(RectTransform),
                 typeof(RectMask2D), typeof(Image));
             var vRt = (RectTransform)viewport.transform;
             vRt.SetParent(parent, false);
-            vRt.anchorMin = vRt.anchorMax = topLeft;
+            vRt.anchorMin = vRt.anchorMax = topCenter;
             vRt.pivot = new Vector2(0.5f, 1f);
             // 270 units hold three tile rows: 3 × 86 + 2 × 6 = 270, matching TileRowsVisible.
             vRt.sizeDelta = new Vector2(Column, 270f);
@@ -451,12 +451,12 @@ namespace StorageTerminal
             int crafts = Crafts();
             foreach (var tile in _tileViews)
             {
-                string prefab = tile.Requirement.m_resItem.m_itemData.m_shared.m_name;
+                string name = tile.Requirement.m_resItem.m_itemData.m_shared.m_name;
                 int need = Need(tile.Requirement, crafts);
                 // Uses the session's count for this name; with no open session the chests count as
                 // 0.
-                int inChests = session != null ? session.CountAvailable(prefab) : 0;
-                int onPlayer = inventory != null ? inventory.CountItems(prefab, -1, true) : 0;
+                int inChests = session != null ? session.CountAvailable(name) : 0;
+                int onPlayer = inventory != null ? inventory.CountItems(name, -1, true) : 0;
                 // Red only when chests and inventory together fall short; the label still shows
                 // just the chest count, e.g. need 10 with 4 carried and 6 stored prints "10/6"
                 // uncoloured.
