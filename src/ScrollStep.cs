@@ -15,27 +15,27 @@ namespace StorageTerminal
         /// Row height per registered list, keyed by the ScrollRect; a destroyed rect stays here
         /// until Unregister is called.
         /// </summary>
-        private static readonly Dictionary<ScrollRect, float> rows
+        private static readonly Dictionary<ScrollRect, float> rowHeights
             = new Dictionary<ScrollRect, float>();
 
         public static void Register(ScrollRect rect, float rowHeight)
         {
-            if (rect) rows[rect] = rowHeight;
+            if (rect) rowHeights[rect] = rowHeight;
         }
 
         public static void Unregister(ScrollRect rect)
         {
             // A destroyed rect compares equal to null, yet its entry must still go.
-            if ((object)rect != null) rows.Remove(rect);
+            if ((object)rect != null) rowHeights.Remove(rect);
         }
 
         public static bool IsRegistered(ScrollRect rect)
-            => rect != null && rows.ContainsKey(rect);
+            => rect != null && rowHeights.ContainsKey(rect);
 
         /// false: listaa ei ole rekisteröity, ScrollRect vierittää itse.
         public static bool TryStep(ScrollRect rect, PointerEventData data)
         {
-            if (rect == null || !rows.TryGetValue(rect, out float rowHeight))
+            if (rect == null || !rowHeights.TryGetValue(rect, out float rowHeight))
                 return false;
             var content = rect.content;
             var viewport = rect.viewport ? rect.viewport : (RectTransform)rect.transform;
